@@ -488,7 +488,7 @@ namespace LorsaTro
 
         public static readonly string AppName = "SolviNix";
         public static readonly string AppVersion = "2026.2 (RSA-2048 Secure Edition)";
-        public static readonly string LicenseApiUrl = "https://licensing.example/api/license.php";
+        public static readonly string LicenseApiUrl = Environment.GetEnvironmentVariable("NORVALIO_LICENSE_API") ?? "https://licensing.example/api/license.php";
         public static readonly string CheckoutUrl = "https://pay.kiwify.com.br/CHECKOUT_ID_PLACEHOLDER";
 
         [STAThread]
