@@ -553,10 +553,10 @@ namespace LorsaTro
             string mainPy = File.Exists(mainPyc) ? mainPyc : Path.Combine(appRoot, "app", "main.py");
             string binDir = Path.Combine(baseDir, "bin");
 
-            string profileDownloadDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-            string customDownloads = Path.Combine(profileDownloadDir, "meus_downloads");
-            string downloadFallback = Directory.Exists(customDownloads) ? customDownloads : Path.Combine(profileDownloadDir, "Downloads");
-            Directory.CreateDirectory(downloadFallback);
+            string userProfileDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+            string customDownloads = Path.Combine(userProfileDir, "meus_downloads");
+            string downloadDir = Directory.Exists(customDownloads) ? customDownloads : Path.Combine(userProfileDir, "Downloads");
+            Directory.CreateDirectory(downloadDir);
 
             // A server already answering on a port is reused instead of starting a second one.
             // Ports 8082 to 8095 are tried only when 8081 is taken by something that is not
@@ -596,7 +596,7 @@ namespace LorsaTro
 
                 psi.EnvironmentVariables["PORT"] = port.ToString();
                 psi.EnvironmentVariables["HOST"] = "127.0.0.1";
-                psi.EnvironmentVariables["DOWNLOAD_DIR"] = downloadFallback;
+                psi.EnvironmentVariables["DOWNLOAD_DIR"] = downloadDir;
                 psi.EnvironmentVariables["STATE_DIR"] = stateDir;
                 psi.EnvironmentVariables["TEMP_DIR"] = tempDir;
                 psi.EnvironmentVariables["BASE_DIR"] = appRoot;
@@ -656,7 +656,7 @@ namespace LorsaTro
             string targetUrl = "http://localhost:" + port;
             // Chrome paths are tried before Edge; the first one that exists is used in app-window
             // mode.
-            string[] chrome = new string[]
+            string[] browserCandidates = new string[]
             {
                 @"C:\Program Files\Google\Chrome\Application\chrome.exe",
                 @"C:\Program Files (x86)\Google\Chrome\Application\chrome.exe",
@@ -666,7 +666,7 @@ namespace LorsaTro
             };
 
             string browserPath = null;
-            foreach (string p in chrome)
+            foreach (string p in browserCandidates)
             {
                 if (File.Exists(p))
                 {
